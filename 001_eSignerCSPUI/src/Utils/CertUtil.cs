@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using eSignerCSP.UI.Common;
 using eSignerCSP.API.Common;
+using eSignerCSP.API.Utils;
 
 namespace eSignerCSP.UI.Utils
 {
@@ -120,6 +121,47 @@ namespace eSignerCSP.UI.Utils
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Signs the user in, takes the certificate of each credential of the three types, writes
+        /// them to the certificate folder, installs them into the My store of storeLocation and
+        /// remembers the user name. Returns null, with the reason in message, when sign-in fails.
+        /// </summary>
+        public static List<CertView> LoadCertificates(string userName, string password, StoreLocation storeLocation, out string message)
+        {
+            var client = new CSCClient();
+            string refreshToken;
+            int code;
+            var accessToken = client.GetAccessToken(userName, password, out message, out refreshToken);
+            if (accessToken == null) return null;
+
+            var certViews = new List<CertView>();
+            var certs = new List<X509Certificate2>();
+            foreach (var credential in client.GetCredentialIdV2(accessToken, out message, out code).credentialWithType)
+            {
+                var certView = client.GetCertificate(accessToken, credential.credentialId, credential.type, out message);
+                if (certView == null) continue;
+
+                certView.certType = credential.type;
+                certViews.Add(certView);
+                certs.Add(certView.certChain[0]);
+            }
+
+            Directory.CreateDirectory(CSCConstant.CERTIFICATE_FOLDER);
+            SaveCertificate(certs, new UserConfig { UserName = userName });
+            foreach (var cert in certs)
+            {
+                InstallCertificate(cert, storeLocation, StoreName.My);
+            }
+
+            var appInfo = AppUtils.GetAppInfo();
+            if (appInfo != null)
+            {
+                appInfo.user_name = userName;
+                AppUtils.UpdateAppInfo(appInfo);
+            }
+            return certViews;
         }
 
         /// <summary>

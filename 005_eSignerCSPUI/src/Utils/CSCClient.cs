@@ -84,8 +84,9 @@ namespace eSignerCSP.UI.Utils
 
                 this.client_id = apiInfo.client_id;
                 this.client_secret = apiInfo.client_secret;
-                this.API_URL = apiInfo.api_url;
-                this.AUTH_URL = apiInfo.auth_url;
+                // api_mode 1 selects the sandbox pair of URLs.
+                this.API_URL = apiInfo.api_mode == 1 ? apiInfo.sandbox_api_url : apiInfo.api_url;
+                this.AUTH_URL = apiInfo.api_mode == 1 ? apiInfo.sandbox_auth_url : apiInfo.auth_url;
             }
             catch (Exception e)
             {
@@ -642,7 +643,7 @@ namespace eSignerCSP.UI.Utils
                         var x509Cert = new X509Certificate2(Convert.FromBase64String(certStr));
                         x509Certs.Add(x509Cert);
 
-                        CertUtils.InstallCertificate(x509Cert);
+                        CertUtil.InstallCertificate(x509Cert, StoreLocation.CurrentUser, StoreName.My);
                     }
                     catch (Exception e)
                     {

@@ -68,7 +68,7 @@ namespace eSignerCKATool
                     else if (arg == "unload") command = (int)CommandLineEnum.unloadCert;
                     else if (arg == "-mode")
                     {
-                        string value = GetRequiredValue(args, i, "-mode");
+                        string value = GetRequiredValue(args, i++, "-mode");
                         // Any value other than "sandbox" selects mode 0, so a misspelt mode is not
                         // reported as an error.
                         if (value.Equals("sandbox", StringComparison.OrdinalIgnoreCase)) apiMode = 1;
@@ -76,7 +76,7 @@ namespace eSignerCKATool
                     }
                     else if (arg == "-user")
                     {
-                        string value = GetRequiredValue(args, i, "-user");
+                        string value = GetRequiredValue(args, i++, "-user");
                         accountInfo.UserName = value;
                         // The login is copied into both account objects, so they always carry the
                         // same user and password.
@@ -84,18 +84,18 @@ namespace eSignerCKATool
                     }
                     else if (arg == "-pass")
                     {
-                        string value = GetRequiredValue(args, i, "-pass");
+                        string value = GetRequiredValue(args, i++, "-pass");
                         accountInfo.Password = value;
                         accountInfo2.Password = value;
                     }
                     else if (arg == "-totp")
                     {
-                        string value = GetRequiredValue(args, i, "-totp");
+                        string value = GetRequiredValue(args, i++, "-totp");
                         accountInfo.TOTPSecret = value;
                     }
                     else if (arg == "-secretcode")
                     {
-                        string value = GetRequiredValue(args, i, "-secretcode");
+                        string value = GetRequiredValue(args, i++, "-secretcode");
                         // Only the first two comma-separated parts are used, so "ab12,SECRET,x"
                         // still gives serial "ab12" and secret "SECRET".
                         var codePair = value.Split(',');
@@ -116,7 +116,7 @@ namespace eSignerCKATool
                     }
                     else if (arg == "-key")
                     {
-                        string value = GetRequiredValue(args, i, "-key");
+                        string value = GetRequiredValue(args, i++, "-key");
                         masterKeyFile = value;
                     }
                     else if (arg == "-r")

@@ -41,12 +41,13 @@ namespace Security.Tests
             var startInfo = new ProcessStartInfo("mono", "eSignerCSP.Config.exe") { UseShellExecute = false, WorkingDirectory = run };
             startInfo.EnvironmentVariables["PATH"] = Path.Combine(ServerFixture.Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            startInfo.EnvironmentVariables["CMD_LOG"] = Path.Combine(fixture.Home, "cmd.log");
             Process.Start(startInfo).WaitForExit();
 
             var log = File.ReadAllText(Directory.GetFiles(Path.Combine(CSCConstant.APP_FOLDER, "KSP"), "??-??-????.log")[0]);
             Assert.Contains("32bit. Register Ksp Interop code: 0", log);
             Assert.Contains("64bit. Register Ksp Interop code: 0", log);
-            Assert.Equal(2, File.ReadAllLines(Path.Combine(run, "cmd.exe.log")).Length);
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(fixture.Home, "cmd.log")).Length);
             Assert.False(Directory.Exists(Path.Combine(fixture.Home, "eSignerCSP")));
             Assert.True(Directory.Exists(CSCConstant.CERTIFICATE_FOLDER));
             Assert.True(File.Exists(CSCConstant.APP_DATA_FILE));

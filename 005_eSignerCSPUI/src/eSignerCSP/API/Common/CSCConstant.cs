@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using eSignerCSP.UI.Utils;
 
 namespace eSignerCSP.API.Common
 {
@@ -11,7 +12,7 @@ namespace eSignerCSP.API.Common
     {
         public static string APP_FOLDER => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "eSignerCKA");
 
-        public static string APP_DATA_FILE => Path.Combine(APP_FOLDER, "esignerapp.data");
+        public static string APP_DATA_FILE => Path.Combine(APP_FOLDER, CSCClient.APP_CONFIG);
 
         public static string CERTIFICATE_FOLDER => Path.Combine(APP_FOLDER, "USER_CERT");
 

@@ -60,7 +60,7 @@ app.MapPost("/csc/v1/credentials/list", (HttpRequest request, JsonElement body) 
 app.MapPost("/csc/v1/credentials/info", (HttpRequest request, JsonElement body) =>
     Authorized(request, user =>
     {
-        var credential = user.credentials.FirstOrDefault(c => c.id == Str(body, "credentialID"));
+        var credential = user.credentials.FirstOrDefault(c => c.id == Str(body, "credentialID") && (Str(body, "clientData") is not string type || c.type == type));
         if (credential == null) return Error(400, "invalid_request", "invalid credentialID");
 
         var cert = keys[credential.id];

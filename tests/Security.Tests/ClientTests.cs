@@ -48,6 +48,7 @@ namespace Security.Tests
             var userConfig = client.GetUserConfig(ServerFixture.User, null, null, null, cert.serialNumber + ".cer", out code);
             Assert.Equal("alice-ds-1", userConfig.CredentialCert.CredentialID);
             Assert.Equal("DS", userConfig.CertType);
+            Assert.Equal("DS", client.GetUserConfig(ServerFixture.User, null, null, "EVCS", cert.serialNumber + ".cer", out code).CertType);
         }
 
         [Fact]

@@ -18,10 +18,12 @@ namespace Security.Tests
             fixture.Reset();
         }
 
-        [Fact]
-        public void PostInstallRegistersInstallsTheCAsAndMovesTheAppData()
+        [Theory]
+        [InlineData("0", "0")]
+        [InlineData("3", "-1")] // a registration that outlasts the two seconds the step waits for it
+        public void PostInstallRegistersInstallsTheCAsAndMovesTheAppData(string cmdSeconds, string code)
         {
-            var run = Path.Combine(fixture.Home, "run");
+            var run = Path.Combine(CSCConstant.APP_FOLDER, "run");
             Directory.CreateDirectory(run);
             foreach (var file in Directory.GetFiles(Path.Combine(ServerFixture.Root, "004_eSignerCSP", "bin", ServerFixture.Configuration, "net48")))
             {
@@ -41,13 +43,14 @@ namespace Security.Tests
             var startInfo = new ProcessStartInfo("mono", "eSignerCSP.Config.exe") { UseShellExecute = false, WorkingDirectory = run };
             startInfo.EnvironmentVariables["PATH"] = Path.Combine(ServerFixture.Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-            startInfo.EnvironmentVariables["CMD_LOG"] = Path.Combine(fixture.Home, "cmd.log");
+            startInfo.EnvironmentVariables["CMD_LOG"] = Path.Combine(run, "cmd.log");
+            startInfo.EnvironmentVariables["CMD_SLEEP"] = cmdSeconds;
             Process.Start(startInfo).WaitForExit();
 
             var log = File.ReadAllText(Directory.GetFiles(Path.Combine(CSCConstant.APP_FOLDER, "KSP"), "??-??-????.log")[0]);
-            Assert.Contains("32bit. Register Ksp Interop code: 0", log);
-            Assert.Contains("64bit. Register Ksp Interop code: 0", log);
-            Assert.Equal(2, File.ReadAllLines(Path.Combine(fixture.Home, "cmd.log")).Length);
+            Assert.Contains("32bit. Register Ksp Interop code: " + code, log);
+            Assert.Contains("64bit. Register Ksp Interop code: " + code, log);
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(run, "cmd.log")).Length);
             Assert.False(Directory.Exists(Path.Combine(fixture.Home, "eSignerCSP")));
             Assert.True(Directory.Exists(CSCConstant.CERTIFICATE_FOLDER));
             Assert.True(File.Exists(CSCConstant.APP_DATA_FILE));

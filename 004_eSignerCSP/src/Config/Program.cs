@@ -259,7 +259,7 @@ namespace eSignerCSP.Config
             Process = Process.Start(ProcessInfo);
             Process.WaitForExit(Timeout);
 
-            int ExitCode = Process.ExitCode;
+            int ExitCode = Process.HasExited ? Process.ExitCode : -1;
             Process.Close();
 
             return ExitCode;

@@ -730,9 +730,7 @@ namespace eSignerCSP.UI.Utils
 
                     foreach (var cId in clId.credentialWithType)
                     {
-                        // The certType the caller passed is sent with every credential, not each
-                        // credential's own type.
-                        var cr = GetCertificate(accessToken, cId.credentialId, certType, out message);
+                        var cr = GetCertificate(accessToken, cId.credentialId, cId.type, out message);
 
                         if(cr == null)
                         {

@@ -14,11 +14,7 @@ namespace eSignerCSP.UI.Utils
         private const string LOG_FOLDER = @"\eSignerCKA\KSP";
         static string pathLogFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + LOG_FOLDER;
         private static int nProcessID = Process.GetCurrentProcess().Id;
-        /// <summary>
-        /// The file name is fixed at type load, so a process running past midnight keeps writing to
-        /// the first day's file.
-        /// </summary>
-        static string pathLogFile = Path.Combine(pathLogFolder, DateTime.Now.ToString("dd-MM-yyyy_") + nProcessID.ToString() + ".log");
+        static string pathLogFile => Path.Combine(pathLogFolder, DateTime.Now.ToString("dd-MM-yyyy_") + nProcessID.ToString() + ".log");
                 
         public static void Error(Exception ex)
         {

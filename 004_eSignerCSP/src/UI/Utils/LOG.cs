@@ -8,7 +8,7 @@ namespace eSignerCSP.UI.Utils
         private const string LOG_FOLDER = "\\eSignerCKA\\KSP";
 
         private static string pathLogFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + LOG_FOLDER;
-        private static string pathLogFile = Path.Combine(pathLogFolder, DateTime.Now.ToString("dd-MM-yyyy") + ".log");
+        private static string pathLogFile => Path.Combine(pathLogFolder, DateTime.Now.ToString("dd-MM-yyyy") + ".log");
 
         public static void Error(Exception ex)
         {
@@ -40,7 +40,7 @@ namespace eSignerCSP.UI.Utils
             catch (Exception ex)
             {
                 System.Console.WriteLine(ex.Message);
-                System.Console.ReadKey();
+                if (!System.Console.IsInputRedirected) System.Console.ReadKey();
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Security.Tests
         {
             var run = Path.Combine(CSCConstant.APP_FOLDER, "run");
             Directory.CreateDirectory(run);
-            foreach (var file in Directory.GetFiles(Path.Combine(ServerFixture.Root, "004_eSignerCSP", "bin", ServerFixture.Configuration, "net48")))
+            foreach (var file in Directory.GetFiles(Path.Combine(ServerFixture.Root, "eSignerCSP.Config", "bin", ServerFixture.Configuration, "net48")))
             {
                 File.Copy(file, Path.Combine(run, Path.GetFileName(file)), true);
             }

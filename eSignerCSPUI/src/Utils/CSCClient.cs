@@ -50,21 +50,17 @@ namespace eSignerCSP.UI.Utils
         /// </summary>
         public CSCClient(bool isCurrentDir)
         {
-            string configPath;
             if(isCurrentDir)
             {
-                configPath = APP_CONFIG;
-                Init(configPath);
+                Init(APP_CONFIG);
                 return;
             }
-            string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "eSignerCKA", APP_CONFIG);
-            Init(appData);
+            Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "eSignerCKA", APP_CONFIG));
         }
 
         public CSCClient()
         {
-            string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "eSignerCKA", APP_CONFIG);
-            Init(appData);
+            Init(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "eSignerCKA", APP_CONFIG));
         }
 
         /// <summary>
@@ -109,16 +105,14 @@ namespace eSignerCSP.UI.Utils
 
             try
             {
-                string result = null;
-
-                var request2 = new RestSharp.RestClient(API_URL + uri);
+                var client = new RestSharp.RestClient(API_URL + uri);
                 var req = new RestSharp.RestRequest(RestSharp.Method.POST);
                 req.AddHeader("Accept", "application/json");
                 req.AddHeader("Content-Type", "application/json; CHARSET=UTF-8");
                 req.AddHeader("Authorization", "Bearer " + accessToken);
                 req.AddParameter("application/json", JsonConvert.SerializeObject(parameter), RestSharp.ParameterType.RequestBody);
 
-                RestSharp.IRestResponse res = request2.Execute(req);
+                RestSharp.IRestResponse res = client.Execute(req);
                 if (res ==null || res.ErrorException != null)
                 {
                     message = "Service return null response";
@@ -141,8 +135,7 @@ namespace eSignerCSP.UI.Utils
                 }
                 catch { }
 
-                result = res.Content;
-                return result;
+                return res.Content;
             }
             catch (Exception e)
             {
@@ -159,10 +152,8 @@ namespace eSignerCSP.UI.Utils
         /// </summary>
         public string GetAccessToken(string username, string password, out string message, out string refreshToken)
         {
-            string grantType = "password";
-
             refreshToken = null;
-            var param = new { client_id = this.client_id, client_secret = this.client_secret, grant_type = grantType, username, password };
+            var param = new { client_id = this.client_id, client_secret = this.client_secret, grant_type = "password", username, password };
 
             message = "";
             try
@@ -234,9 +225,7 @@ namespace eSignerCSP.UI.Utils
         /// </summary>
         public string GetAccessTokenUseRefreshToken(string refresh_token, out string message)
         {
-            const string grantType = "refresh_token";
-
-            var param = new { client_id = this.client_id, client_secret = this.client_secret, grant_type = grantType, refresh_token };
+            var param = new { client_id = this.client_id, client_secret = this.client_secret, grant_type = "refresh_token", refresh_token };
 
             message = "";
             try
@@ -280,11 +269,9 @@ namespace eSignerCSP.UI.Utils
         {
             try
             {
-                var numSig = 1;
-
                 string[] hashes = { hashValue };
 
-                var param = new { credentialID, numSignatures = numSig, hash = hashes, OTP };
+                var param = new { credentialID, numSignatures = 1, hash = hashes, OTP };
 
                 var resp = QueryStr(accessToken, "credentials/authorize", param, out message);
 
@@ -328,11 +315,9 @@ namespace eSignerCSP.UI.Utils
         {
             try
             {
-                var numSig = 1;
-
                 string[] hashes = { hashValue };
 
-                var param = new { credentialID, numSignatures = numSig, hash = hashes, OTP, signAlgo };
+                var param = new { credentialID, numSignatures = 1, hash = hashes, OTP, signAlgo };
 
                 var resp = QueryStr(accessToken, "credentials/authorize", param, out message);
 
@@ -379,9 +364,7 @@ namespace eSignerCSP.UI.Utils
             LOG.Write("retrieve credential id...");
 
             code = (int)CSC_Code.failed;
-            var clientData = "EVCS";
-            
-            var resp = QueryStr(accessToken, "credentials/list", new { clientData }, out message);
+            var resp = QueryStr(accessToken, "credentials/list", new { clientData = "EVCS" }, out message);
 
             try
             {
@@ -544,9 +527,7 @@ namespace eSignerCSP.UI.Utils
             try
             {
                 string[] hashes = { hashValue };
-                string sigAlgo = "1.2.840.113549.1.1.11";
-
-                var param = new { credentialID, SAD, hash = hashes, signAlgo = sigAlgo };
+                var param = new { credentialID, SAD, hash = hashes, signAlgo = "1.2.840.113549.1.1.11" };
 
                 var resp = QueryStr(accessToken, "signatures/signHash", param, out message);
 
@@ -611,11 +592,7 @@ namespace eSignerCSP.UI.Utils
         {
             LOG.Write("retrieve certificate with cred id: " + credentialID );
 
-            var chain = "chain";
-            var certInfo = true;
-            var authInfo = true;
-
-            var resp = QueryStr(accessToken, "credentials/info", new { credentialID, certificates = chain, certInfo, authInfo, clientData }, out message);
+            var resp = QueryStr(accessToken, "credentials/info", new { credentialID, certificates = "chain", certInfo = true, authInfo = true, clientData }, out message);
 
             try
             {
@@ -693,9 +670,9 @@ namespace eSignerCSP.UI.Utils
                 // container name must already be in upper case to match.
                 var serialNumber = Path.GetFileNameWithoutExtension(container);
 
-                var tmpToken = CacheUtils.GetToken(userName);
-                var accessToken = tmpToken != null ? tmpToken.access_token : null;
-                var refreshToken = tmpToken != null ? tmpToken.refresh_token : null;
+                var cachedToken = CacheUtils.GetToken(userName);
+                var accessToken = cachedToken != null ? cachedToken.access_token : null;
+                var refreshToken = cachedToken != null ? cachedToken.refresh_token : null;
                 
                 if(accessToken == null)
                 {
@@ -710,8 +687,8 @@ namespace eSignerCSP.UI.Utils
                     }
                 }
                 
-                var credentialID = (string)null;
-                var message = (string)null;
+                string credentialID = null;
+                string message = null;
                 
                 if(!string.IsNullOrEmpty(credentialId))
                 {
@@ -721,14 +698,14 @@ namespace eSignerCSP.UI.Utils
                 {
                     // This overwrites code; a later early return leaves it at whatever this call
                     // set.
-                    var clId = GetCredentialIdV2(accessToken, out message, out code);
-                    if (clId == null || clId.credentialIDs == null || clId.credentialIDs.Count == 0)
+                    var credentials = GetCredentialIdV2(accessToken, out message, out code);
+                    if (credentials == null || credentials.credentialIDs == null || credentials.credentialIDs.Count == 0)
                     {
                         LOG.Error("Can not retrieve credential id. err: " + message);
                         return null;
                     }
 
-                    foreach (var cId in clId.credentialWithType)
+                    foreach (var cId in credentials.credentialWithType)
                     {
                         var cr = GetCertificate(accessToken, cId.credentialId, cId.type, out message);
 

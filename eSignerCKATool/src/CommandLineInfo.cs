@@ -71,8 +71,8 @@ namespace eSignerCKATool
                         string value = GetRequiredValue(args, i++, "-mode");
                         // Any value other than "sandbox" selects mode 0, so a misspelt mode is not
                         // reported as an error.
-                        if (value.Equals("sandbox", StringComparison.OrdinalIgnoreCase)) apiMode = 1;
-                        else apiMode = 0;
+                        if (value.Equals("sandbox", StringComparison.OrdinalIgnoreCase)) apiMode = (int)ApiModeEnum.sandbox;
+                        else apiMode = (int)ApiModeEnum.product;
                     }
                     else if (arg == "-user")
                     {

@@ -36,7 +36,7 @@ namespace eSignerCSP.UI
 
             // credential_mode only becomes non-zero on a first run, so both login steps happen
             // only then.
-            if (credential_mode == 1)
+            if (credential_mode == (int)CRED_MODE.automated)
             {
                 // request input masterkey
                 MasterKeyForm masterKeyForm = new MasterKeyForm();
@@ -52,7 +52,7 @@ namespace eSignerCSP.UI
                     {
                         appInfo.run_firstime = true;
                         appInfo.master_key = "";
-                        appInfo.cred_mode = 0;
+                        appInfo.cred_mode = CRED_MODE.manual;
                     }
                     AppUtils.UpdateAppInfo(appInfo);
 
@@ -69,7 +69,7 @@ namespace eSignerCSP.UI
                     {
                         appInfo.run_firstime = true;
                         appInfo.master_key = "";
-                        appInfo.cred_mode = 0;
+                        appInfo.cred_mode = CRED_MODE.manual;
                     }
                     AppUtils.UpdateAppInfo(appInfo);
 

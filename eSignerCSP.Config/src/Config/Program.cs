@@ -238,11 +238,11 @@ namespace eSignerCSP.Config
 
         public static string SHA256CheckSum(string filePath)
         {
-            using (SHA256 SHA256 = SHA256.Create())
+            using (SHA256 sha256 = SHA256.Create())
             {
-                using (FileStream httpsFile = File.OpenRead(filePath))
+                using (FileStream file = File.OpenRead(filePath))
                 {
-                    return Convert.ToBase64String(SHA256.ComputeHash(httpsFile));
+                    return Convert.ToBase64String(sha256.ComputeHash(file));
                 }
             }
         }

@@ -247,22 +247,22 @@ namespace eSignerCSP.Config
             }
         }
 
-        public static int ExecuteCommand(string Command, int Timeout)
+        public static int ExecuteCommand(string command, int timeout)
         {
-            ProcessStartInfo ProcessInfo;
-            Process Process;
+            ProcessStartInfo processInfo;
+            Process process;
 
-            ProcessInfo = new ProcessStartInfo("cmd.exe", "/C " + Command);
-            ProcessInfo.CreateNoWindow = true;
-            ProcessInfo.UseShellExecute = true;
+            processInfo = new ProcessStartInfo("cmd.exe", "/C " + command);
+            processInfo.CreateNoWindow = true;
+            processInfo.UseShellExecute = true;
 
-            Process = Process.Start(ProcessInfo);
-            Process.WaitForExit(Timeout);
+            process = Process.Start(processInfo);
+            process.WaitForExit(timeout);
 
-            int ExitCode = Process.HasExited ? Process.ExitCode : -1;
-            Process.Close();
+            int exitCode = process.HasExited ? process.ExitCode : -1;
+            process.Close();
 
-            return ExitCode;
+            return exitCode;
         }
 
     }
